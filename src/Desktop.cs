@@ -90,8 +90,12 @@ namespace Brivelix.Sync
             add.Invoke(System.Security.Principal.WellKnownSidType.LocalServiceSid, serviceRights);
             if (usersRead) add.Invoke(System.Security.Principal.WellKnownSidType.BuiltinUsersSid, System.Security.AccessControl.RegistryRights.ReadKey);
             // CreateSubKey applies the ACL only when it creates the key; SetAccessControl also
-            // rewrites an existing key, so rerunning /init resets its permissions.
-            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Brivelix\ProductSync\" + name, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree, acl)) key.SetAccessControl(acl);
+            // rewrites an existing key, so rerunning /init resets its permissions. Mono's registry
+            // keeps no ACLs and throws PlatformNotSupportedException there; the key is made all the
+            // same, so /init goes on to the next key.
+            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Brivelix\ProductSync\" + name, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree, acl)) {
+                try { key.SetAccessControl(acl); } catch (PlatformNotSupportedException) { }
+            }
         }
     }
 
@@ -351,9 +355,11 @@ namespace Brivelix.Sync
                 // start another save.
                 save.Enabled = false; Cursor = Cursors.AppStarting; feedback.Text = "Conectando e validando a conexão…";
                 await System.Threading.Tasks.Task.Run(() => {
-                    if (retry) {
+                    // Paired with both code boxes blank keeps the pairing: "contact" checks the
+                    // secret in use. A typed code always pairs anew with the candidate.
+                    if (retry && !activating) {
                         try {
-                            settings.SyncId = Convert.ToInt32(Store.Post("contact", new { }, candidate, null)["syncId"]);
+                            settings.SyncId = Convert.ToInt32(Store.Post("contact", new { }, settings.Secret, null)["syncId"]);
                             return;
                         } catch (System.IO.IOException) { }
                     }
@@ -366,7 +372,7 @@ namespace Brivelix.Sync
             settings.SetSources(paths);
             settings.Minutes = (int)minutes.Value;
             if (activating) settings.SetCredential(candidate);
-            Store.Write(settings, !retry);
+            Store.Save(settings);
             try {
                 // Status can be absent before /init; then nothing is recorded there.
                 using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Brivelix\ProductSync\Status", true)) if (key != null) {

@@ -18,6 +18,15 @@ namespace Brivelix.Sync
         public string PendingActivation { get; set; }
         public int SyncId { get; set; }
         public bool Paired { get; set; }
+        /// <summary>
+        /// Paired and naming at least one file. Internal, so it is not serialized.
+        /// </summary>
+        internal bool Enabled { get { return Paired && Sources().Length > 0; } }
+
+        internal void SetSources(List<string> paths) { FilePaths = paths.ToArray(); }
+
+        // The new secret is the one in use from now on, and only pairing sets Paired.
+        internal void SetCredential(string secret) { Secret = secret; Paired = true; }
     }
 
     /// <summary>

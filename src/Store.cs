@@ -41,6 +41,14 @@ namespace Brivelix.Sync
         /// </summary>
         internal static string Hex(byte[] bytes) { return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant(); }
 
+        /// <summary>
+        /// The installation id stored as "SyncInstallation": the SHA-256 of the secret.
+        /// </summary>
+        internal static string InstallationFingerprint(string secret)
+        {
+            using (SHA256 hash = SHA256.Create()) return Hex(hash.ComputeHash(Encoding.UTF8.GetBytes(secret)));
+        }
+
         internal static string NewSecret()
         {
             // 32 random bytes give a 64-character hex secret.
@@ -52,7 +60,7 @@ namespace Brivelix.Sync
         internal static Dictionary<string, object> Post(string path, object body, string secret,
                                                         Action<string> progress = null)
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://sync.example:3002/product-sync/" + path);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create((System.Configuration.ConfigurationManager.AppSettings["SyncServer"] ?? "https://sync.example:3002/product-sync/") + path);
             request.Method = "POST";
             request.ContentType = "application/json";
             // A redirect is not followed. It surfaces as a WebException with a response and

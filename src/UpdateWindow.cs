@@ -28,7 +28,7 @@ namespace Brivelix.Sync
                 // posted back to the label.
                 var progress = new Progress<string>(delegate(string message) { text.Text = message; });
                 try {
-                    await System.Threading.Tasks.Task.Run(delegate { Updates.InstallRequestedPackage(offered, progress); });
+                    await System.Threading.Tasks.Task.Run(delegate { Updates.Install(offered, ((IProgress<string>)progress).Report); });
                     // busy is cleared before Close in both paths, so the FormClosing handler lets
                     // the window close.
                     busy = false; this.DialogResult = DialogResult.OK; }
@@ -37,6 +37,12 @@ namespace Brivelix.Sync
                     MessageBox.Show(this, error.Message, "Falha ao atualizar", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     this.DialogResult = DialogResult.Cancel; }
                 this.Close(); };
+        }
+
+        // Used by the tray when an update cannot even start.
+        internal static void ShowDetails(string title, string message)
+        {
+            MessageBox.Show(message, title, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 }

@@ -17,7 +17,7 @@ namespace Brivelix.Sync
     {
         internal const string VersionText = "0.1.4";
 
-        private const string Channel = "https://updates.example/site-assets/downloads/";
+        private static readonly string Channel = System.Configuration.ConfigurationManager.AppSettings["UpdateChannel"] ?? "https://updates.example/site-assets/downloads/";
         internal const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\MineRa";
         private static readonly TimeSpan Interval = TimeSpan.FromHours(6);
 
