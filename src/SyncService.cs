@@ -203,8 +203,10 @@ namespace Brivelix.Sync
             // from a different secret is discarded below.
             using (SHA256 identity = SHA256.Create())
                 installation = Store.Hex(identity.ComputeHash(System.Text.Encoding.UTF8.GetBytes(settings.Secret)));
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Store.Root + @"\Status",
-                       RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.QueryValues | RegistryRights.SetValue))
+            // Mono's registry drops the open handles of a key once another handle of it with the
+            // same rights is closed, as the callbacks below do: this handle only reads, and each
+            // write opens Status for itself.
+            using (RegistryKey key = Diagnostics.OpenStatus(false))
             {
                 string stored = key.GetValue("Checkpoint") as string;
                 Checkpoint state = stored == null ? null : Store.Json.Deserialize<Checkpoint>(stored);
@@ -215,7 +217,7 @@ namespace Brivelix.Sync
                 string issue = null;
                 bool successReported = false;
                 ProcessFile(bytes, state, delegate {
-                        key.SetValue("Checkpoint", Store.Json.Serialize(state));
+                        using (RegistryKey status = Diagnostics.OpenStatus(true)) status.SetValue("Checkpoint", Store.Json.Serialize(state));
                     }, delegate(string route, object body) {
                         // Isolate HTTP from the file-processing algorithm and preserve
                         // the server’s explicit rejection instead of reporting it as a
@@ -232,10 +234,11 @@ namespace Brivelix.Sync
                             Diagnostics.Log("Comunicação com Brivelix", error.Message);
                             throw; }
                         if (response.ContainsKey("syncId"))
+                        using (RegistryKey status = Diagnostics.OpenStatus(true))
                         {
-                            key.SetValue("SyncId", Convert.ToString(response["syncId"]));
+                            status.SetValue("SyncId", Convert.ToString(response["syncId"]));
                             // The sync id is stored together with the installation it came from.
-                            key.SetValue("SyncInstallation", installation);
+                            status.SetValue("SyncInstallation", installation);
                         }
                         return response;
                     }, delegate(string message, string success) {

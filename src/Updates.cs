@@ -94,26 +94,33 @@ namespace Brivelix.Sync
                 // minute later.
                 try
                 {
-                    using (var status = Diagnostics.OpenStatus(true))
+                    // Status is opened for each step, never held across the fetch: Mono's registry
+                    // drops the open handles of a key once another handle of it is closed, as the
+                    // sync worker's are meanwhile.
+                    long last;
+                    using (var status = Diagnostics.OpenStatus(false))
+                        last = Convert.ToInt64(status.GetValue("UpdateCheckedUtc", 0L));
+                    DateTime now = DateTime.UtcNow;
+                    if (Due(now, last))
                     {
-                        long last = Convert.ToInt64(status.GetValue("UpdateCheckedUtc", 0L));
-                        DateTime now = DateTime.UtcNow;
-                        if (Due(now, last))
-                        {
-                            // Stored before fetching, so a failing catalog is retried after the
-                            // interval, not every minute.
+                        // Stored before fetching, so a failing catalog is retried after the
+                        // interval, not every minute.
+                        using (var status = Diagnostics.OpenStatus(true))
                             status.SetValue("UpdateCheckedUtc", now.Ticks, RegistryValueKind.QWord);
-                            try
-                            {
-                                Release release = Fetch();
-                                status.SetValue("AvailableRelease",
-                                    ParseVersion(release.version) > ParseVersion(VersionText) ? release.version : "");
-                                status.SetValue("UpdateCheckResult", "Consulta concluída");
-                            }
-                            catch (Exception exception)
-                            {
-                                status.SetValue("UpdateCheckResult", "Consulta de versão: " + exception.Message);
-                            }
+                        string available = null, result = "Consulta concluída";
+                        try
+                        {
+                            Release release = Fetch();
+                            available = ParseVersion(release.version) > ParseVersion(VersionText) ? release.version : "";
+                        }
+                        catch (Exception exception)
+                        {
+                            result = "Consulta de versão: " + exception.Message;
+                        }
+                        using (var status = Diagnostics.OpenStatus(true))
+                        {
+                            if (available != null) status.SetValue("AvailableRelease", available);
+                            status.SetValue("UpdateCheckResult", result);
                         }
                     }
                 }
@@ -161,8 +168,10 @@ namespace Brivelix.Sync
                     {
                         throw new InvalidDataException("Esta atualização já foi instalada ou o catálogo mudou.");
                     }
-                    string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-                        "Brivelix", "ProductSync", "Updates");
+                    // Under Mono the Program Files folder is "", and an installer on a relative path
+                    // cannot be started: the full path keeps it startable.
+                    string root = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+                        "Brivelix", "ProductSync", "Updates"));
                     Directory.CreateDirectory(root);
                     string package = Path.Combine(root, release.FileName);
                     bool verified = false;
