@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -23,6 +24,7 @@ namespace Brivelix.Sync.Tests
         internal const string Company = "1234", Activation = "ABCD", Staged = "0.2.0";
         internal static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory, Root;
         static readonly Process server;
+        static readonly BlockingCollection<Action> windowWork = new BlockingCollection<Action>();
 
         static Machine()
         {
@@ -41,6 +43,9 @@ namespace Brivelix.Sync.Tests
                 catch (SocketException) { if (tries == 100) throw; Thread.Sleep(100); }
             }
             Clear();
+            var windows = new Thread(delegate() { foreach (Action work in windowWork.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+            windows.SetApartmentState(ApartmentState.STA);
+            windows.Start();
         }
 
         internal static Process Start(string program, string arguments)
@@ -87,22 +92,25 @@ namespace Brivelix.Sync.Tests
         }
 
         /// <summary>
-        /// Runs the action on a thread of its own with a message loop, as a window needs.
+        /// Runs the action on the one window thread of the test run: Mono's Windows Forms hands
+        /// an await back to the first thread that showed a window.
         /// </summary>
         internal static void OnWindowThread(Action action)
         {
             Exception failure = null;
-            Thread thread = new Thread(delegate() { try { action(); } catch (Exception error) { failure = error; } });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
+            using (var done = new ManualResetEventSlim())
+            {
+                windowWork.Add(delegate { try { action(); } catch (Exception error) { failure = error; } done.Set(); });
+                done.Wait();
+            }
             if (failure != null) throw new AggregateException(failure);
         }
 
+
         /// <summary>
-        /// Pumps messages until the task ends, closing each message box that it shows.
+        /// Starts the task and pumps messages until it ends, closing each message box that it shows.
         /// </summary>
-        internal static void Await(Task task)
+        internal static void Await(Func<Task> start)
         {
             using (var closer = new System.Windows.Forms.Timer { Interval = 200 })
             {
@@ -111,9 +119,10 @@ namespace Brivelix.Sync.Tests
                         if (open.Modal) open.Close();
                 };
                 closer.Start();
+                Task task = start();
                 while (!task.IsCompleted) { Application.DoEvents(); Thread.Sleep(20); }
+                task.GetAwaiter().GetResult();
             }
-            task.GetAwaiter().GetResult();
         }
 
         internal static void Until(Func<bool> condition, string what)
