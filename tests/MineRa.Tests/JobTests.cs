@@ -58,10 +58,12 @@ namespace Brivelix.Sync.Tests
         {
             Machine.Clear();
             var progress = new List<string>();
+            Assert.Throws<InvalidDataException>(() => Updates.Install("0.3.0", progress.Add));
             // Waiting for the service needs the Service Control Manager, which Mono lacks.
             Assert.Throws<NotImplementedException>(() => Updates.Install(Machine.Staged, progress.Add));
             Assert.Contains("Baixando atualização: 100%", progress);
             Assert.Equal(Machine.Staged, Updates.InstalledVersion());
+            Assert.Throws<InvalidDataException>(() => Updates.Install(Machine.Staged, progress.Add));
         }
     }
 }
