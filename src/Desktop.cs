@@ -314,11 +314,8 @@ namespace Brivelix.Sync
             if (settings.Paired && settings.SyncId == 0) {
                 using (var status = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Brivelix\ProductSync\Status")) {
                     // The stored ID only counts when its installation fingerprint matches this secret.
-                    using (var hasher = System.Security.Cryptography.SHA256.Create()) {
-                        string installation = Store.Hex(hasher.ComputeHash(System.Text.Encoding.UTF8.GetBytes(settings.Secret)));
-                        if (status != null && Equals(status.GetValue("SyncInstallation"), installation))
-                            settings.SyncId = Convert.ToInt32(status.GetValue("SyncId", 0));
-                    }
+                    if (status != null && Equals(status.GetValue("SyncInstallation"), Store.InstallationFingerprint(settings.Secret)))
+                        settings.SyncId = Convert.ToInt32(status.GetValue("SyncId", 0));
                 }
             }
             feedback.Text = settings.Paired

@@ -198,11 +198,9 @@ namespace Brivelix.Sync
                 return path + " · " + reason;
             }
 
-            string installation;
             // The installation id is the SHA-256 of the secret, which must be set. A checkpoint
             // from a different secret is discarded below.
-            using (SHA256 identity = SHA256.Create())
-                installation = Store.Hex(identity.ComputeHash(System.Text.Encoding.UTF8.GetBytes(settings.Secret)));
+            string installation = Store.InstallationFingerprint(settings.Secret);
             // Mono's registry drops the open handles of a key once another handle of it with the
             // same rights is closed, as the callbacks below do: this handle only reads, and each
             // write opens Status for itself.
