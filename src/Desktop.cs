@@ -226,8 +226,9 @@ namespace Brivelix.Sync
                 };
                 // The wait runs on a pool thread so the tray stays responsive; the code after the
                 // await resumes on the UI thread.
-                helper.Start(); await System.Threading.Tasks.Task.Run(delegate { helper.WaitForExit(); });
-            } catch (System.ComponentModel.Win32Exception ex) { installing = false; RefreshUpdate(); if (ex.NativeErrorCode != 1223) Diagnostics.Log("atualização", ex.Message); throw; }
+                using (helper) { helper.Start(); await System.Threading.Tasks.Task.Run(delegate { helper.WaitForExit(); }); }
+                // 1223: the administrator declined the elevation prompt, which is no error.
+            } catch (System.ComponentModel.Win32Exception ex) { installing = false; RefreshUpdate(); if (ex.NativeErrorCode != 1223) { Diagnostics.Log("atualização", ex.Message); throw; } }
             installing = false; RefreshUpdate();
         }
 

@@ -74,7 +74,7 @@ namespace Brivelix.Sync
             if (String.IsNullOrEmpty(legacyPath) && Pending == null) return;
             // Upper-cased to match the source key in ProcessFile. With no path but a pending
             // upload, the slot is "LEGACY".
-            string key = (legacyPath ?? "legacy").ToUpperInvariant();
+            string key = (String.IsNullOrEmpty(legacyPath) ? "legacy" : legacyPath).ToUpperInvariant();
             For(key).Confirmed = Confirmed;
             For(key).Rejected = Rejected;
             if (Pending != null) PendingSource = key;

@@ -112,7 +112,8 @@ namespace Brivelix.Sync
                         string reason = null;
                         try
                         {
-                            Dictionary<string, object> failure = Json.Deserialize<Dictionary<string, object>>(reader.ReadToEnd());
+                            // An empty body deserializes to null and counts as one with no fields.
+                            Dictionary<string, object> failure = Json.Deserialize<Dictionary<string, object>>(reader.ReadToEnd()) ?? new Dictionary<string, object>();
                             // A body that is not JSON throws ArgumentException below, so the
                             // message stays "HTTP nnn" and the reason stays null.
                             if (failure.ContainsKey("code")) reason = Convert.ToString(failure["code"]);

@@ -57,8 +57,12 @@ namespace Brivelix.Sync.Stubs
                 Channel(context, path.Substring("/site-assets/downloads/".Length));
                 return;
             }
+            // An unknown route gets 404 with no body, as from a web server in front of the service.
             if (context.Request.HttpMethod != "POST" || !path.StartsWith("/product-sync/"))
-                throw new Refusal(404, "NAO_ENCONTRADO", "Rota desconhecida.");
+            {
+                Write(context, 404, "text/plain", new byte[0]);
+                return;
+            }
             Dictionary<string, object> body;
             using (StreamReader reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
                 body = Json.Deserialize<Dictionary<string, object>>(reader.ReadToEnd()) ?? new Dictionary<string, object>();
@@ -72,7 +76,7 @@ namespace Brivelix.Sync.Stubs
                 Load(installation, Convert.FromBase64String(Convert.ToString(body["file"])));
                 Send(context, 200, new { syncId = installation.SyncId, digest = installation.Digest, count = installation.Count });
             }
-            else throw new Refusal(404, "NAO_ENCONTRADO", "Rota desconhecida.");
+            else Write(context, 404, "text/plain", new byte[0]);
         }
 
         static int Pair(Dictionary<string, object> body)

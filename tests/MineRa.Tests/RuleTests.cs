@@ -59,6 +59,7 @@ namespace Brivelix.Sync.Tests
             ApiError invalid = Assert.Throws<ApiError>(() => Store.Post("load", new { file = Convert.ToBase64String(new byte[] { 0xff, 0xfe }) }, secret));
             Assert.Equal(422, invalid.Code);
             Assert.Equal("INVALID_PRODUCT_FILE", invalid.Reason);
+            Assert.Equal("HTTP 404", Assert.Throws<ApiError>(() => Store.Post("desconhecida", new { }, secret)).Message);
         }
     }
 }
