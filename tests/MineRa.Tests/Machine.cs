@@ -106,7 +106,6 @@ namespace Brivelix.Sync.Tests
             if (failure != null) throw new AggregateException(failure);
         }
 
-
         /// <summary>
         /// Starts the task and pumps messages until it ends, closing each message box that it shows.
         /// </summary>
