@@ -131,7 +131,7 @@ namespace Brivelix.Sync
             // the tray.
             using (Stream asset = typeof(Tray).Assembly.GetManifestResourceStream("Brivelix.UpdateIcon"))
             using (Icon source = new Icon(asset)) greenIcon = (Icon)source.Clone();
-            menu.Items.Add("Sincronizador 0.1.4");
+            menu.Items.Add("Sincronizador " + Updates.VersionText);
             menu.Items.Add(available);
             menu.Items.Add(update);
             update.Click += async delegate {
@@ -185,7 +185,7 @@ namespace Brivelix.Sync
             // Skipped while installing, so the tray never restarts mid-install. Example: installed
             // "0.1.5", newer than the 0.1.4 shown in the menu, looks for MineRa-0.1.5.exe beside
             // this executable.
-            if (!installing && Version.TryParse(installed, out newest) && newest > Updates.ParseVersion("0.1.4")) {
+            if (!installing && Version.TryParse(installed, out newest) && newest > Updates.ParseVersion(Updates.VersionText)) {
                 string staged = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MineRa-" + newest.ToString() + ".exe");
                 if (File.Exists(staged)) {
                     try {
@@ -201,14 +201,14 @@ namespace Brivelix.Sync
                 // A missing key or value gives "", which fails TryParse, so no release is offered.
                 offered = key == null ? "" : Convert.ToString(key.GetValue("AvailableRelease", ""));
                 Version parsed;
-                bool newer = Version.TryParse(offered, out parsed) && parsed > Updates.ParseVersion("0.1.4");
+                bool newer = Version.TryParse(offered, out parsed) && parsed > Updates.ParseVersion(Updates.VersionText);
                 available.Visible = newer;
                 // The text is set even when hidden; only Visible depends on newer.
                 available.Text = "● Atualização disponível · " + offered;
                 available.ForeColor = System.Drawing.Color.DarkGreen;
                 update.Enabled = newer && !installing;
                 icon.Icon = newer ? greenIcon : normalIcon;
-                icon.Text = newer ? "Brivelix · Atualização disponível" : "Brivelix · Sincronizador 0.1.4";
+                icon.Text = newer ? "Brivelix · Atualização disponível" : "Brivelix · Sincronizador " + Updates.VersionText;
             }
         }
 
@@ -374,7 +374,7 @@ namespace Brivelix.Sync
             try {
                 // Status can be absent before /init; then nothing is recorded there.
                 using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Brivelix\ProductSync\Status", true)) if (key != null) {
-                    key.SetValue("Version", "0.1.4", Microsoft.Win32.RegistryValueKind.String);
+                    key.SetValue("Version", Updates.VersionText, Microsoft.Win32.RegistryValueKind.String);
                     if (settings.SyncId > 0) { key.SetValue("SyncId", settings.SyncId, Microsoft.Win32.RegistryValueKind.DWord);
                         key.SetValue("SyncInstallation", Store.InstallationFingerprint(settings.Secret), Microsoft.Win32.RegistryValueKind.String); }
                 }

@@ -41,7 +41,7 @@ namespace Brivelix.Sync
                 // A missing status key means the service has not created it yet. The timer keeps
                 // polling until it appears.
                 if (key == null) { summary.Text = "Aguardando instalação do serviço."; return; }
-                summary.Text = "Versão 0.1.4   ·   Sincronizador #" + key.GetValue("SyncId", "—") + "\r\n" +
+                summary.Text = "Versão " + Updates.VersionText + "   ·   Sincronizador #" + key.GetValue("SyncId", "—") + "\r\n" +
                     "Arquivo: " + key.GetValue("SourceName", "—") + "   ·   Intervalo: " + key.GetValue("IntervalMinutes", "—") + " min\r\n" +
                     "Estado: " + key.GetValue("Message", "Aguardando configuração") + "\r\n" +
                     "Última tentativa: " + key.GetValue("Attempt", "—") + "   ·   Último sucesso: " + key.GetValue("Success", "—") + "\r\n" +
