@@ -228,7 +228,7 @@ namespace Brivelix.Sync
                 // await resumes on the UI thread.
                 using (helper) { helper.Start(); await System.Threading.Tasks.Task.Run(delegate { helper.WaitForExit(); }); }
                 // 1223: the administrator declined the elevation prompt, which is no error.
-            } catch (System.ComponentModel.Win32Exception ex) { installing = false; RefreshUpdate(); if (ex.NativeErrorCode != 1223) { Diagnostics.Log("atualização", ex.Message); throw; } }
+            } catch (System.ComponentModel.Win32Exception ex) { if (ex.NativeErrorCode != 1223) { installing = false; RefreshUpdate(); Diagnostics.Log("atualização", ex.Message); throw; } }
             installing = false; RefreshUpdate();
         }
 
